@@ -1,0 +1,17 @@
+using DeskPet.Shell;
+using DeskPet.Ui;
+
+namespace DeskPet.Linux;
+
+public static class Licensing
+{
+    private static LicenseService? instance;
+    /// <summary>
+    /// Created on first use. Headless or non-Linux runs keep the cache only in memory.
+    /// </summary>
+    public static LicenseService shared => instance ??= new LicenseService(
+        App.headless || !OperatingSystem.IsLinux()
+            ? new MemoryLicenseStorage()
+            : new FileLicenseStorage(Path.Combine(AppPaths.dataFolder, "license.dat")),
+        Environment.MachineName);
+}
