@@ -1,5 +1,4 @@
 using DeskPet.Shell;
-using DeskPet.Ui;
 
 namespace DeskPet.Linux;
 

@@ -1,3 +1,5 @@
+using DeskPet.Shell;
+
 namespace DeskPet.Linux;
 
 public static class Mouse {

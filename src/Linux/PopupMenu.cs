@@ -36,7 +36,7 @@ internal sealed partial class PopupMenu {
         coords.refresh();
         // Separators have no title and get no label. Entries without an action are set semibold.
         labels = entries.Select(e => e.title is { } s
-            ? TextLayout.make(s, fontSize, e.action == null ? TextWeight.semibold : TextWeight.normal, double.MaxValue)
+            ? TextLayout.make(s, fontSize, e.action == null ? TextWeight.Semibold : TextWeight.Normal, double.MaxValue)
             : null
         ).ToList();
         // An entry without an action reads as a heading.

@@ -125,6 +125,26 @@ internal static class SystemState
     }
     private static double xssValue;
 
+    /// <summary>
+    /// Seconds since the user last touched mouse or keyboard. XScreenSaver is asked at most once
+    /// a second; between answers, and for the bus's answer, the last value ages with the clock.
+    /// </summary>
+    public static double idleSeconds()
+    {
+        double now = Clock.now();
+        if (useXss)
+        {
+            if (now - xssAt >= 1 && X11.XScreenSaverQueryInfo(XDisplay.dpy, XDisplay.root, xssInfo) != 0)
+            {
+                // idle is an unsigned long of milliseconds at offset 24 of XScreenSaverInfo.
+                xssValue = (ulong)System.Runtime.InteropServices.Marshal.ReadInt64(xssInfo, 24) / 1000.0;
+                xssAt = now;
+            }
+            return xssAt < 0 ? 0 : xssValue + (now - xssAt);
+        }
+        lock (gate) return busIdleAt < 0 ? 0 : busIdle + (now - busIdleAt);
+    }
+
     private static async Task queryBusIdle()
     {
         // Read before the bus calls, so the stamp marks when the query began.

@@ -27,6 +27,58 @@ internal static class XDisplay
     public static bool hasArgb { get; private set; }
     public static nint argbColormap { get; private set; }
 
+    private static readonly object openGate = new();
+    private static bool openTried;
+
+    /// <summary>
+    /// Opens the display once, from whichever thread asks first; later calls only report whether
+    /// that worked, so a session without X is not asked again every frame.
+    /// </summary>
+    public static unsafe bool open()
+    {
+        if (dpy != 0) return true;
+        lock (openGate)
+        {
+            if (dpy != 0 || openTried) return dpy != 0;
+            openTried = true;
+            nint d;
+            try { d = X11.XOpenDisplay(null); }
+            catch (DllNotFoundException) { return false; }
+            if (d == 0) return false;
+            screen = X11.XDefaultScreen(d);
+            root = X11.XRootWindow(d, screen);
+            previousErrorHandler = X11.XSetErrorHandler(&onError);
+            try { hasShape = X11.XShapeQueryExtension(d, out _, out _); }
+            catch (Exception err) when (err is DllNotFoundException or EntryPointNotFoundException) { hasShape = false; }
+            // A 32-bit TrueColor visual gives windows a real alpha channel under a compositor.
+            if (X11.XMatchVisualInfo(d, screen, 32, X11.TrueColor, out var info) != 0)
+            {
+                argb = info;
+                argbColormap = X11.XCreateColormap(d, root, info.visual, 0);
+                hasArgb = true;
+            }
+            dpy = d;
+            new Thread(pumpLoop) { IsBackground = true, Name = "Deskfloof.X11" }.Start();
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Xlib's default handler ends the process; a window that vanished between two calls is
+    /// normal on a desktop, so errors on this display are counted and logged instead. Errors
+    /// on other connections (Avalonia's) go to the handler that was there before.
+    /// </summary>
+    [UnmanagedCallersOnly]
+    private static unsafe int onError(nint display, X11.XErrorEvent* e)
+    {
+        if (display != dpy && previousErrorHandler != 0)
+            return ((delegate* unmanaged<nint, X11.XErrorEvent*, int>)previousErrorHandler)(display, e);
+        // The first 20 are logged, so a misbehaving loop cannot flood the log.
+        if (Interlocked.Increment(ref errorCount) <= 20)
+            Log.info($"x11 error {e->error_code} (request {e->request_code}.{e->minor_code}) on 0x{e->resourceid:x}");
+        return 0;
+    }
+
     /// <summary>
     /// Replaces any earlier handler for the same window.
     /// </summary>

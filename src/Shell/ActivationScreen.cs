@@ -37,7 +37,7 @@ public sealed class ActivationScreen : Border
         lead.TextAlignment = TextAlignment.Center;
         lead.Margin = new Thickness(0, 6, 0, 0);
 
-        var box = new LicenseBlock(native: false) { Width = 600, Margin = new Thickness(0, 26, 0, 0), HorizontalAlignment = HAlign.Center };
+        var box = new LicenseBlock(prominent: true, showIntro: false) { Width = 600, Margin = new Thickness(0, 26, 0, 0), HorizontalAlignment = HAlign.Center };
 
         var body = Ui.vstack(0, pair, heading, lead, box);
         body.VerticalAlignment = VAlign.Center;

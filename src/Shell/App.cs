@@ -163,7 +163,7 @@ public sealed partial class App : Application
         }
         else
         {
-            var show = new NativeMenuItem(store.profile.species == Species.dog ? "Show Dog" : "Show Cat");
+            var show = new NativeMenuItem(store.profile.species == Species.Dog ? "Show Dog" : "Show Cat");
             show.Click += (_, _) => controller?.setHidden(false);
             menu.Add(show);
         }
@@ -205,6 +205,15 @@ public sealed partial class App : Application
 
     /// <summary>Asks whether to install an offered update. Closing the window without a choice
     /// counts as "Later".</summary>
+    /// <summary>Ends the app: the pet's windows go first, then the UI loop, after which
+    /// Program.Main stops the KWin bridge.</summary>
+    public void quit()
+    {
+        controller?.Dispose();
+        controller = null;
+        (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+    }
+
     private static Task<bool> askToInstall(string version, string notes)
     {
         var tcs = new TaskCompletionSource<bool>();

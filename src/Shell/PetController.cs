@@ -317,6 +317,17 @@ public sealed partial class PetController : IDisposable
         });
     }
 
+    /// After a scale change: panels sized for the new pixels per point, and the world measured
+    /// again at once.
+    public void screensChanged()
+    {
+        coords.refresh();
+        panel.resize(px(DeskPet.PetController.viewSize.width), px(DeskPet.PetController.viewSize.height));
+        toyPanel.resize(px(toySize.width), px(toySize.height));
+        world.update(Clock.now(), forceFresh: true);
+        redrawPet();
+    }
+
     private static double frac(double x) => x - Math.Floor(x);
 
     /// The sleeping Z's — three drifting up and outward on their own clock.
@@ -382,8 +393,8 @@ public sealed partial class PetController : IDisposable
     {
         if (!brain.isGrounded) return;
         brain.setMenuOpen(true);
-        ring.open(center: brain.menuCenter, orbit: Math.Max(58, 46 * brain.scale),
-                  items: menuItems(), screens: world.screens, everyone: panel);
+        ring.open(center: brain.menuCenter, inner: Math.Max(58, 46 * brain.scale),
+                  items: menuItems(), screens: world.screens, below: panel);
     }
 
     public void closeMenu() { ring.close(); brain.setMenuOpen(false); }

@@ -37,7 +37,7 @@ namespace DeskPet.Shell
 
             var root = new StackPanel { Margin = new Thickness(22), Spacing = 14 };
             root.Children.Add(Ui.vstack(3,
-                Ui.text($"What's new in Deskfloof {note.version}", 13, color: Ui.secondaryText),
+                Ui.text($"What's new in Deskfloof {note.version}", 13, brush: Ui.secondaryText),
                 Ui.text(note.title, 20, FontWeight.Bold)));
 
             if (reel.Count > 0)
@@ -112,7 +112,7 @@ namespace DeskPet.Shell
             // Optional credit footer: a small soft line, with a link under it when the note gives one.
             if (note.footer is { } footer)
             {
-                var credit = Ui.text(footer, 12.5, color: Ui.secondaryText, wrap: true);
+                var credit = Ui.text(footer, 12.5, brush: Ui.secondaryText, wrap: true);
                 var body = new StackPanel { Spacing = 2, Margin = new(8, 0) };
                 body.Children.Add(credit);
                 if (note.footerLink is { } link && note.footerLinkTitle is { } title)
@@ -124,7 +124,7 @@ namespace DeskPet.Shell
             got.Click += (_, _) => Close();
             // "Click a line to watch it" sits left of the button.
             var foot = new Grid { ColumnDefinitions = new("*,Auto") };
-            var hint = Ui.text("Click a line to watch it", 11.5, color: Ui.secondaryText);
+            var hint = Ui.text("Click a line to watch it", 11.5, brush: Ui.secondaryText);
             hint.VerticalAlignment = VerticalAlignment.Center;
             foot.Children.Add(hint);
             Grid.SetColumn(got, 1);

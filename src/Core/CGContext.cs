@@ -1,0 +1,71 @@
+using SkiaSharp;
+
+namespace DeskPet;
+
+/// A painter's context over a Skia canvas: y-up after yUp(), a state stack for colours, line
+/// width and shadow, and one current path, so the core's painters never touch Skia directly.
+public sealed class CGContext
+{
+    internal readonly SKCanvas canvas;
+    private State state = new();
+    private readonly Stack<State> saved = new();
+    private readonly SKPath current = new();
+
+    private record struct State(CGColor fill, CGColor stroke, double lineWidth, (CGSize offset, double blur, CGColor color)? shadow)
+    {
+        public State() : this(CGColor.gray(0, 1), CGColor.gray(0, 1), 1, null) { }
+    }
+
+    public CGContext(SKCanvas canvas) => this.canvas = canvas;
+
+    public void translateBy(double x, double y) => canvas.Translate((float)x, (float)y);
+    public void scaleBy(double x, double y) => canvas.Scale((float)x, (float)y);
+
+    /// Flips a view of the given height so y grows upward from its bottom edge.
+    public void yUp(double height)
+    {
+        canvas.Translate(0, (float)height);
+        canvas.Scale(1, -1);
+    }
+
+    public void saveGState() { saved.Push(state); canvas.Save(); }
+
+    public void restoreGState()
+    {
+        if (saved.Count == 0) return;
+        state = saved.Pop();
+        canvas.Restore();
+    }
+
+    public void setShadow(CGSize offset, double blur, CGColor color) => state.shadow = (offset, blur, color);
+    public void setStrokeColor(CGColor c) => state.stroke = c;
+    public void setFillColor(CGColor c) => state.fill = c;
+    public void setLineWidth(double w) => state.lineWidth = w;
+
+    public void addPath(CGMutablePath p) => current.AddPath(p.path);
+
+    public void strokePath() => paintPath(SKPaintStyle.Stroke, state.stroke);
+    public void fillPath() => paintPath(SKPaintStyle.Fill, state.fill);
+
+    /// Paints and then clears the current path, as each paint consumes it.
+    private void paintPath(SKPaintStyle style, CGColor color)
+    {
+        using var paint = makePaint(color);
+        paint.Style = style;
+        paint.StrokeWidth = (float)state.lineWidth;
+        paint.StrokeCap = SKStrokeCap.Round;
+        paint.StrokeJoin = SKStrokeJoin.Round;
+        canvas.DrawPath(current, paint);
+        current.Reset();
+    }
+
+    internal SKPaint makePaint(CGColor color, double alpha = 1)
+    {
+        var paint = new SKPaint { Color = color.sk(alpha), IsAntialias = true };
+        if (state.shadow is { } s)
+            // Skia's sigma is about half the blur radius.
+            paint.ImageFilter = SKImageFilter.CreateDropShadow((float)s.offset.width, (float)s.offset.height,
+                (float)(s.blur / 2), (float)(s.blur / 2), s.color.sk());
+        return paint;
+    }
+}

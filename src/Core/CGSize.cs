@@ -1,0 +1,3 @@
+namespace DeskPet;
+
+public readonly record struct CGSize(double width, double height);

@@ -1,0 +1,4 @@
+namespace DeskPet;
+
+/// A monitor and the part of it that panels leave free, in world coordinates.
+public sealed record ScreenInfo(CGRect frame, CGRect workArea);

@@ -1,0 +1,3 @@
+namespace DeskPet;
+
+public enum Species { Cat, Dog }

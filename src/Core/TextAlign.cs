@@ -1,0 +1,3 @@
+namespace DeskPet;
+
+public enum TextAlign { Left, Center }

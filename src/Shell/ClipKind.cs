@@ -1,0 +1,3 @@
+namespace DeskPet.Shell;
+
+public enum ClipKind { walk }
