@@ -1,3 +1,4 @@
 namespace DeskPet;
 
-public enum GagMark { exclaim }
+/// A mark over the pet's head: startled, or puzzled.
+public enum GagMark { exclaim, question }

@@ -1,22 +1,23 @@
 namespace DeskPet;
 
+/// Who the pet is: its species, breed, name and size. A value: copies are edited and saved whole.
 public struct PetProfile
 {
     public Species species;
-    public string name;
-    public double size;
     public Breed breed;
+    public string name;
+    /// A multiplier on the breed's own size; 1 is the usual pet.
+    public double size;
 
-    public PetProfile() { species = Species.Cat; name = ""; size = 1; breed = Breed.standard(Species.Cat); }
+    public PetProfile() { species = Species.Cat; breed = Breed.standard(Species.Cat); name = ""; size = 1; }
 
-    public string displayName => throw new NotImplementedException();
+    /// The pet's name, or its species' word when it has none.
+    public readonly string displayName => name.Trim() is { Length: > 0 } n ? n : species == Species.Dog ? "Dog" : "Cat";
 
-    public void switchSpecies(Species s) => throw new NotImplementedException();
+    /// A new species brings that species' own breed.
+    public void switchSpecies(Species s)
+    {
+        species = s;
+        breed = Breed.standard(s);
+    }
 }
-
-public readonly record struct Breed(string id, BreedShape shape)
-{
-    public static Breed standard(Species s) => new(s == Species.Dog ? "dog" : "cat", new BreedShape(1));
-}
-
-public readonly record struct BreedShape(double scale);

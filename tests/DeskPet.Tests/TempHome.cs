@@ -17,5 +17,13 @@ public sealed class TempHome : IDisposable
         env["XDG_RUNTIME_DIR"] = runtime;
     }
 
+    /// For code that runs in this process; AppPaths reads the variables on each use.
+    public void applyToProcess()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime);
+    }
+
     public void Dispose() { try { Directory.Delete(root, true); } catch { } }
 }
