@@ -21,6 +21,9 @@ public static class AppIcon
         var eye = new CGColor(1, 0.95, 0.75, 1);
         fill(ctx, CGMutablePath.roundedRect(new CGRect(20, 28, 8, 8), 4, 4), eye);
         fill(ctx, CGMutablePath.roundedRect(new CGRect(36, 28, 8, 8), 4, 4), eye);
+        var pupil = new CGColor(0.16, 0.11, 0.08, 1);
+        fill(ctx, CGMutablePath.roundedRect(new CGRect(23, 29, 4, 6), 2, 2), pupil);
+        fill(ctx, CGMutablePath.roundedRect(new CGRect(39, 29, 4, 6), 2, 2), pupil);
         fill(ctx, triangle(new(29, 23), new(35, 23), new(32, 19)), new CGColor(0.95, 0.55, 0.6, 1));
         using var data = surface.Snapshot().Encode(SKEncodedImageFormat.Png, 100);
         return data.ToArray();
