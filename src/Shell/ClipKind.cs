@@ -1,3 +1,4 @@
 namespace DeskPet.Shell;
 
-public enum ClipKind { walk }
+/// One short clip per thing the release notes show the pet doing.
+public enum ClipKind { ring, toy, hearts, feed, sleep, hide, walk, carry }
