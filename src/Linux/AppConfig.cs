@@ -7,4 +7,13 @@ public static class AppConfig
     /// Updates come from the release feed; both names hold one address.
     /// </summary>
     public const string updateFeedURL = releaseFeedURL;
+    /// <summary>
+    /// Polar's API, whose customer-portal licence-key endpoints need no token in the program.
+    /// DESKPET_LICENSE_API, when set, replaces it (the stand-in in stubs/).
+    /// </summary>
+    public const string licenseAPIURL = "https://api.polar.sh";
+    /// <summary>
+    /// The selling organization on Polar; every licence-key request names it beside the key.
+    /// </summary>
+    public const string licenseOrganizationID = "3f6b8c1e-9a4d-4e27-b5c3-7d2e1f0a9b64";
 }
