@@ -59,6 +59,29 @@ public sealed class CGContext
         current.Reset();
     }
 
+    private static readonly Dictionary<int, SKTypeface> glyphFaces = [];
+
+    /// Draws a short symbol or emoji centred on a point in the y-up context, in the first installed
+    /// face that has its first character (the sans-serif face TextLayout uses often lacks emoji),
+    /// or the emoji face when a U+FE0F asks for the emoji look.
+    public void drawGlyph(string glyph, CGPoint center, double size, CGColor color, double alpha = 1)
+    {
+        if (glyph.Length == 0) return;
+        var c = char.ConvertToUtf32(glyph, 0);
+        var emoji = glyph.Contains('\uFE0F');
+        glyph = glyph.Replace("\uFE0F", "");
+        if (!glyphFaces.TryGetValue(emoji ? -c : c, out var face))
+            glyphFaces[emoji ? -c : c] = face = emoji && SKTypeface.FromFamilyName("emoji") is { } e && e.ContainsGlyph(c) ? e
+                : SKFontManager.Default.MatchCharacter(c) ?? SKTypeface.Default;
+        using var font = new SKFont(face, (float)size);
+        using var paint = makePaint(color, alpha);
+        canvas.Save();
+        canvas.Translate((float)center.x, (float)center.y);
+        canvas.Scale(1, -1);
+        canvas.DrawText(glyph, -font.MeasureText(glyph) / 2, -(font.Metrics.Ascent + font.Metrics.Descent) / 2, font, paint);
+        canvas.Restore();
+    }
+
     internal SKPaint makePaint(CGColor color, double alpha = 1)
     {
         var paint = new SKPaint { Color = color.sk(alpha), IsAntialias = true };

@@ -17,4 +17,6 @@ public sealed class CGMutablePath
     public void move(CGPoint p) => path.MoveTo((float)p.x, (float)p.y);
     public void addLine(CGPoint p) => path.LineTo((float)p.x, (float)p.y);
     public void closeSubpath() => path.Close();
+    /// An ellipse filling the rect, as its own closed subpath.
+    public void addEllipse(CGRect r) => path.AddOval(new SKRect((float)r.minX, (float)r.minY, (float)r.maxX, (float)r.maxY));
 }
