@@ -1,0 +1,88 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using DeskPet.Shell;
+
+namespace DeskPet.Tests;
+
+/// The brain as the program joins it: the controller's own ticks on the test X server.
+public class PetControllerTests
+{
+    static Shell.PetController make() => new(new ProfileStore(new PetProfile()));
+
+    static void wait(double seconds)
+    {
+        for (var end = Clock.now() + seconds; Clock.now() < end; Thread.Sleep(5)) Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void thePetLivesOnAFloor()
+    {
+        using var c = make();
+        wait(0.5);
+        var p = c.brain.visualPos;
+        Assert.True(c.brain.snapshot().time > 0);
+        Assert.Contains(c.world.screens, s => s.workArea.minY == p.y && s.workArea.minX <= p.x && p.x <= s.workArea.maxX);
+        Assert.True(c.brain.hitRect().contains(new(p.x, p.y + 10)));
+    }
+
+    [AvaloniaFact]
+    public void aTapOpensTheRing()
+    {
+        using var c = make();
+        wait(0.2);
+        c.brain.mouseDown(c.brain.visualPos);
+        c.brain.mouseUp(c.brain.visualPos);
+        Assert.True(c.ring.isOpen);
+        c.toggleMenu();
+        Assert.False(c.ring.isOpen);
+    }
+
+    [AvaloniaFact]
+    public void theCarriedPetFallsBackToTheFloor()
+    {
+        using var c = make();
+        wait(0.2);
+        var p = c.brain.visualPos;
+        c.brain.mouseDown(p);
+        c.brain.mouseDragged(new(p.x, p.y + 150));
+        wait(0.2);
+        Assert.True(c.brain.isHeld);
+        c.brain.mouseUp(new(p.x, p.y + 150));
+        wait(1.5);
+        Assert.True(c.brain.isGrounded);
+        Assert.Equal(p.y, c.brain.visualPos.y);
+    }
+
+    [AvaloniaFact]
+    public void theToyIsThrownAndPutAway()
+    {
+        using var c = make();
+        c.brain.play();
+        wait(1);
+        var at = c.brain.toyCenter!.Value;
+        c.brain.grabToy(at);
+        c.brain.releaseToy(at, new(400, 600));
+        wait(0.2);
+        Assert.True(c.brain.toyInWorld!.Value.bottom.y > at.y);
+        c.brain.chill();
+        wait(0.1);
+        Assert.Null(c.brain.toyInWorld);
+    }
+
+    [AvaloniaFact]
+    public void heartsSleepAndWords()
+    {
+        using var c = make();
+        wait(0.2);
+        c.brain.startPetting();
+        wait(0.3);
+        Assert.NotEmpty(c.brain.snapshot().hearts);
+        c.brain.toggleSleep();
+        c.hideTemporarily(30);
+        wait(0.3);
+        var snap = c.brain.snapshot();
+        Assert.Equal(CatPose.asleep, snap.cat.pose);
+        Assert.Contains("Back in 30 minutes", snap.bubble);
+        c.setHidden(false);
+    }
+}
