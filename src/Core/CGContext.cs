@@ -20,6 +20,8 @@ public sealed class CGContext
 
     public void translateBy(double x, double y) => canvas.Translate((float)x, (float)y);
     public void scaleBy(double x, double y) => canvas.Scale((float)x, (float)y);
+    /// Counter-clockwise in the y-up view.
+    public void rotateBy(double radians) => canvas.RotateRadians((float)radians);
 
     /// Flips a view of the given height so y grows upward from its bottom edge.
     public void yUp(double height)
@@ -57,6 +59,28 @@ public sealed class CGContext
         paint.StrokeJoin = SKStrokeJoin.Round;
         canvas.DrawPath(current, paint);
         current.Reset();
+    }
+
+    /// Paints into an offscreen y-up bitmap of whole pixels and reads it back as [x, y] (y up,
+    /// unpremultiplied), for effects that sample what was drawn, such as the censor mosaic.
+    internal static CGColor[,] offscreen(int width, int height, Action<CGContext> paint)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.Transparent);
+            var ctx = new CGContext(canvas);
+            ctx.yUp(height);
+            paint(ctx);
+        }
+        var pixels = new CGColor[width, height];
+        for (var x = 0; x < width; x++)
+            for (var y = 0; y < height; y++)
+            {
+                var c = bitmap.GetPixel(x, height - 1 - y);
+                pixels[x, y] = new(c.Red / 255.0, c.Green / 255.0, c.Blue / 255.0, c.Alpha / 255.0);
+            }
+        return pixels;
     }
 
     internal SKPaint makePaint(CGColor color, double alpha = 1)
