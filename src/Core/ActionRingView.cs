@@ -45,7 +45,7 @@ public static class ActionRingView
         ctx.scaleBy(scale, scale);
 
         var disc = new CGMutablePath();
-        disc.addEllipse(new(-r, -r, 2 * r, 2 * r));
+        disc.addEllipse(CGPoint.zero, r, r);
         // The desktop's own picture is behind, so a soft shadow sets the bubble apart from it.
         ctx.saveGState();
         ctx.setShadow(new(0, -1.5), 6, CGColor.gray(0, 0.35 * alpha));
