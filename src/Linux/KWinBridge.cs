@@ -135,6 +135,7 @@ internal static class KWinBridge
     private static bool started;
     private static double startedAt;
     private static bool startFailed;
+    private static DBusConnection? host;
 
     public static void start()
     {
@@ -153,7 +154,9 @@ internal static class KWinBridge
 
     private static async Task startAsync()
     {
-        var bus = DBus.session;
+        // Serving the bridge's object needs a connection of its own: AutoConnect ones, as DBus.session is,
+        // refuse method handlers.
+        var bus = DBusAddress.Session is { } address ? host = new DBusConnection(address) : null;
         if (bus == null)
         {
             startFailed = true;
@@ -161,6 +164,7 @@ internal static class KWinBridge
         }
         try
         {
+            await bus.ConnectAsync().ConfigureAwait(false);
             // The handler is registered before the name is requested, so calls that arrive as soon
             // as the name is owned still find it.
             bus.AddMethodHandler(new Handler());
