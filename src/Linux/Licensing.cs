@@ -4,7 +4,8 @@ namespace DeskPet.Linux;
 
 public static class Licensing
 {
-    private static LicenseService? instance;
+    /// Internal so that a test can stand in a service over a storage it filled itself.
+    internal static LicenseService? instance;
     /// <summary>
     /// Created on first use. Headless or non-Linux runs keep the cache only in memory.
     /// </summary>
