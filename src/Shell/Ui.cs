@@ -21,7 +21,8 @@ public static class Ui
 
     public static Button accentButton(string title, Action action)
     {
-        var button = new Button { Content = title, HorizontalContentAlignment = HAlign.Center };
+        // The app's own accent rather than the system's, so buttons match the links and highlights.
+        var button = new Button { Content = title, HorizontalContentAlignment = HAlign.Center, Background = accentBrush(), Foreground = Brushes.White };
         button.Classes.Add("accent");
         button.Click += (_, _) => action();
         return button;

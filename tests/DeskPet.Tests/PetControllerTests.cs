@@ -85,4 +85,31 @@ public class PetControllerTests
         Assert.Contains("Back in 30 minutes", snap.bubble);
         c.setHidden(false);
     }
+
+    [AvaloniaFact]
+    public void theMenuOffersShowWhileHiddenAndRunsItsEntries()
+    {
+        using var c = make();
+        var quit = false;
+        c.onQuit = () => quit = true;
+        Assert.Equal(["Deskfloof", null, "Pet Settings…", null, "Quit"], c.contextEntries().Select(e => e.title));
+        c.setHidden(true);
+        c.contextEntries().Single(e => e.title == "Show Cat").action();
+        Assert.False(c.isHidden);
+        c.contextEntries()[^1].action();
+        Assert.True(quit);
+    }
+
+    [AvaloniaFact]
+    public void hidingForAWhileFadesOutAndComesBack()
+    {
+        using var c = make();
+        c.hideTemporarily(0.03);
+        wait(1);
+        Assert.False(c.isHidden);
+        wait(1.5);
+        Assert.True(c.isHidden);
+        wait(2);
+        Assert.False(c.isHidden);
+    }
 }
