@@ -37,7 +37,9 @@ public sealed class UpdateService
             // Off the UI thread: Velopack reads files and the network partly synchronously. The awaits
             // come back to the caller's thread, so `ask` may open a window.
             var update = await Task.Run(manager.CheckForUpdatesAsync);
-            if (update?.TargetFullRelease is not { } release) { Log.info("update check: up to date"); return; }
+            // Only a newer version than this build is offered, whatever the feed's channel holds.
+            if (update?.TargetFullRelease is not { } release || !AppInfo.isNewer(release.Version.ToString(), AppInfo.version))
+            { Log.info("update check: up to date"); return; }
             Log.info($"update {release.Version} offered");
             if (!await ask(release.Version.ToString(), release.NotesMarkdown ?? "")) return;
             await Task.Run(() => manager.DownloadUpdatesAsync(update));
