@@ -21,9 +21,12 @@ public static class Ui
 
     public static Button accentButton(string title, Action action)
     {
-        // The app's own accent rather than the system's, so buttons match the links and highlights.
-        var button = new Button { Content = title, HorizontalContentAlignment = HAlign.Center, Background = accentBrush(), Foreground = Brushes.White };
+        var button = new Button { Content = title, HorizontalContentAlignment = HAlign.Center };
         button.Classes.Add("accent");
+        // The app's own accent rather than the system's, so buttons match the links and highlights.
+        button.Resources["AccentButtonBackground"] = accentBrush();
+        button.Resources["AccentButtonBackgroundPointerOver"] = accentBrush(0.88);
+        button.Resources["AccentButtonBackgroundPressed"] = accentBrush(0.76);
         button.Click += (_, _) => action();
         return button;
     }
