@@ -46,6 +46,14 @@ public sealed class CGContext
 
     public void addPath(CGMutablePath p) => current.AddPath(p.path);
 
+    /// Fills one path in one colour, the painters' commonest step.
+    public void fill(CGMutablePath path, CGColor color)
+    {
+        setFillColor(color);
+        addPath(path);
+        fillPath();
+    }
+
     public void strokePath() => paintPath(SKPaintStyle.Stroke, state.stroke);
     public void fillPath() => paintPath(SKPaintStyle.Fill, state.fill);
 

@@ -96,7 +96,7 @@ public static class CatRenderer
         var s = profile.size * shape.scale;
         ctx.saveGState();
         ctx.scaleBy(state.facingRight ? s : -s, s);
-        if (!r.airborne) fill(ctx, ellipse(p(r.body.x, 0.4), r.brx + 4, 2.4), CGColor.gray(0, 0.12));
+        if (!r.airborne) ctx.fill(ellipse(p(r.body.x, 0.4), r.brx + 4, 2.4), CGColor.gray(0, 0.12));
         if (r.swing != 0) { ctx.translateBy(0, 44); ctx.rotateBy(r.swing); ctx.translateBy(0, -44); }
         var fur = shape.fur;
         var far = mix(fur, ink, 0.18);
@@ -177,7 +177,7 @@ public static class CatRenderer
             paint(ctx, [new(ellipse(p(-10.6 + fx * 0.2, -0.4), 3.6, 7.6, -0.28), shape.accent), new(ellipse(p(10 + fx * 0.5, -0.2), 3.4, 7.2, 0.28), shape.accent)], line);
         // Blush, then the eyes, which blink now and then unless the pose keeps them shut.
         foreach (var side in new[] { -1.0, 1.0 })
-            fill(ctx, ellipse(p(fx + side * 7.6, fy - 3.2), 2.2, 1.3), pink with { a = 0.45 });
+            ctx.fill(ellipse(p(fx + side * 7.6, fy - 3.2), 2.2, 1.3), pink with { a = 0.45 });
         var shut = eyesClosed || (t + 2) % 4.1 < 0.13;
         var wide = state.pose == CatPose.fall ? 1.2 : 1;
         foreach (var side in new[] { -1.0, 1.0 })
@@ -190,25 +190,25 @@ public static class CatRenderer
                 stroke(ctx, lid, ink, 1.2);
                 continue;
             }
-            fill(ctx, ellipse(e, 2.2 * wide, 2.8 * wide), ink);
-            fill(ctx, ellipse(p(e.x + 0.6 + 0.4 * state.look.dx, e.y + 1 + 0.4 * state.look.dy), 0.85, 0.85), CGColor.gray(1, 0.95));
+            ctx.fill(ellipse(e, 2.2 * wide, 2.8 * wide), ink);
+            ctx.fill(ellipse(p(e.x + 0.6 + 0.4 * state.look.dx, e.y + 1 + 0.4 * state.look.dy), 0.85, 0.85), CGColor.gray(1, 0.95));
         }
         var n = p(fx + (dog ? 1.8 : 0.4), fy - (dog ? 1.6 : 2.2));
         if (dog)
         {
-            fill(ctx, ellipse(n, 2.5, 1.7), ink);
-            fill(ctx, ellipse(p(n.x - 0.7, n.y + 0.6), 0.8, 0.45), CGColor.gray(1, 0.6));
+            ctx.fill(ellipse(n, 2.5, 1.7), ink);
+            ctx.fill(ellipse(p(n.x - 0.7, n.y + 0.6), 0.8, 0.45), CGColor.gray(1, 0.6));
         }
         else
         {
             var nose = new CGMutablePath();
             nose.move(p(n.x - 1.5, n.y + 0.6)); nose.addLine(p(n.x + 1.5, n.y + 0.6)); nose.addLine(p(n.x, n.y - 0.9)); nose.closeSubpath();
-            fill(ctx, nose, pink);
+            ctx.fill(nose, pink);
             stroke(ctx, nose, pink, 0.9);
         }
         // A tongue: licking the paw, or a dog panting.
         if (state.pose == CatPose.groom || dog && state.pose is CatPose.run or CatPose.walk or CatPose.stand)
-            fill(ctx, ellipse(p(n.x + 0.3, n.y - 4.2), 1.6, 2.2), new(0.93, 0.42, 0.48, 1));
+            ctx.fill(ellipse(p(n.x + 0.3, n.y - 4.2), 1.6, 2.2), new(0.93, 0.42, 0.48, 1));
         var mouth = new CGMutablePath();
         var m = p(n.x, n.y - 1.6);
         mouth.move(p(m.x - 2.4, m.y - 0.6)); mouth.addQuadCurve(p(m.x - 1.2, m.y - 1.8), m);
@@ -232,9 +232,9 @@ public static class CatRenderer
         bowl.addQuadCurve(p(35, 0), p(31, 0)); bowl.addLine(p(23, 0)); bowl.addQuadCurve(p(19, 0), p(17.5, 6.5));
         bowl.closeSubpath();
         foreach (var x in new[] { 22.5, 26.5, 30.5, 28.5, 24.5 })
-            fill(ctx, ellipse(p(x, x is 28.5 or 24.5 ? 8.2 : 7.2), 1.9, 1.4), new(0.6, 0.38, 0.2, 1));
+            ctx.fill(ellipse(p(x, x is 28.5 or 24.5 ? 8.2 : 7.2), 1.9, 1.4), new(0.6, 0.38, 0.2, 1));
         paint(ctx, [new(bowl, new(0.38, 0.6, 0.92, 1))], new(0.2, 0.32, 0.6, 1));
-        fill(ctx, ellipse(p(27, 3.3), 6, 0.8), CGColor.gray(1, 0.35));
+        ctx.fill(ellipse(p(27, 3.3), 6, 0.8), CGColor.gray(1, 0.35));
     }
 
     /// Outlines first, then fills, so a group reads as one silhouette with a soft edge.
@@ -243,7 +243,7 @@ public static class CatRenderer
         foreach (var part in parts.Where(q => !q.bare)) stroke(ctx, part.edge ?? part.path, line, part.width + outline);
         foreach (var part in parts)
             if (part.width > 0) stroke(ctx, part.path, part.color, part.width);
-            else fill(ctx, part.path, part.color);
+            else ctx.fill(part.path, part.color);
     }
 
     public static void drawToy(CGContext ctx, CGRect bounds, CGPoint center, double scale)
@@ -262,7 +262,7 @@ public static class CatRenderer
             stroke(ctx, band, new(1, 0.85, 0.35, 1), 1.8);
         }
         ctx.restoreGState();
-        fill(ctx, ellipse(p(-2.3, 2.8), 1.9, 1.2, 0.5), CGColor.gray(1, 0.7));
+        ctx.fill(ellipse(p(-2.3, 2.8), 1.9, 1.2, 0.5), CGColor.gray(1, 0.7));
         ctx.restoreGState();
     }
 
@@ -295,7 +295,7 @@ public static class CatRenderer
                     }
                 var k = 1 + (rng.NextDouble() - 0.5) * 0.08;
                 if (a / Math.Max(1, (x1 - x0) * (y1 - y0)) < 0.12) continue;
-                fill(ctx, CGMutablePath.roundedRect(new(bounds.minX + x0, bounds.minY + y0, x1 - x0, y1 - y0), 0, 0),
+                ctx.fill(CGMutablePath.roundedRect(new(bounds.minX + x0, bounds.minY + y0, x1 - x0, y1 - y0), 0, 0),
                     new(r / a * k, g / a * k, b / a * k, alpha));
             }
     }
@@ -329,7 +329,7 @@ public static class CatRenderer
         heart.addCurve(p(5, -0.5), p(3, -2), p(0, -4.4));
         heart.closeSubpath();
         paint(ctx, [new(heart, new(0.96, 0.33, 0.47, alpha))], CGColor.gray(1, 0.9 * alpha));
-        fill(ctx, ellipse(p(-2.6, 2.4), 1.1, 0.7, 0.6), CGColor.gray(1, 0.6 * alpha));
+        ctx.fill(ellipse(p(-2.6, 2.4), 1.1, 0.7, 0.6), CGColor.gray(1, 0.6 * alpha));
         ctx.restoreGState();
     }
 
@@ -354,13 +354,6 @@ public static class CatRenderer
 
     private static CGColor mix(CGColor a, CGColor b, double t) =>
         new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-
-    private static void fill(CGContext ctx, CGMutablePath path, CGColor color)
-    {
-        ctx.setFillColor(color);
-        ctx.addPath(path);
-        ctx.fillPath();
-    }
 
     private static void stroke(CGContext ctx, CGMutablePath path, CGColor color, double width)
     {
