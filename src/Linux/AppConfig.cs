@@ -14,6 +14,7 @@ public static class AppConfig
     public const string licenseAPIURL = "https://api.polar.sh";
     /// <summary>
     /// The selling organization on Polar; every licence-key request names it beside the key.
+    /// A made-up placeholder: replace it with the seller's organization id on Polar before release.
     /// </summary>
     public const string licenseOrganizationID = "3f6b8c1e-9a4d-4e27-b5c3-7d2e1f0a9b64";
 }

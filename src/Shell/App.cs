@@ -203,8 +203,6 @@ public sealed partial class App : Application
         window.Activate();
     }
 
-    /// <summary>Asks whether to install an offered update. Closing the window without a choice
-    /// counts as "Later".</summary>
     /// <summary>Ends the app: the pet's windows go first, then the UI loop, after which
     /// Program.Main stops the KWin bridge.</summary>
     public void quit()
@@ -214,6 +212,8 @@ public sealed partial class App : Application
         (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
     }
 
+    /// <summary>Asks whether to install an offered update. Closing the window without a choice
+    /// counts as "Later".</summary>
     private static Task<bool> askToInstall(string version, string notes)
     {
         var tcs = new TaskCompletionSource<bool>();

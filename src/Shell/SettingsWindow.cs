@@ -39,7 +39,7 @@ public sealed class SettingsWindow : Window
         var profile = store.profile;
         var petWord = profile.species.ToString().ToLowerInvariant();
 
-        var name = new TextBox { Text = profile.name, PlaceholderText = profile.displayName, Width = 260, HorizontalAlignment = HAlign.Left };
+        var name = new TextBox { Text = profile.name, PlaceholderText = (profile with { name = "" }).displayName, Width = 260, HorizontalAlignment = HAlign.Left };
         // Saved as typed, so the tray's tooltip follows and closing the window loses nothing.
         name.TextChanged += (_, _) =>
         {

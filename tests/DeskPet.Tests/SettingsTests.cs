@@ -110,5 +110,10 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal("Deskfloof — Rex", tray.ToolTipText);
         Assert.Contains(tray.Menu!.Items.OfType<NativeMenuItem>(), i => i.Header == "Show Dog");
         window.Close();
+
+        // Reopened, the empty box still offers what an empty name gives: the species' word.
+        ((INativeMenuItemExporterEventsImplBridge)open).RaiseClicked();
+        Assert.Equal("Dog", all<TextBox>(settingsOf(app)).Single().PlaceholderText);
+        settingsOf(app).Close();
     }
 }
