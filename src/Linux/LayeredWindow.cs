@@ -338,9 +338,9 @@ public sealed class LayeredWindow : IDisposable
                 onMouseMove?.Invoke(ev.x_root, ev.y_root);
                 break;
             case X11.LeaveNotify:
-                // state 0 means no button or modifier is held, so leaving during a drag does not
-                // report a leave.
-                if (ev.state == 0) onMouseLeave?.Invoke();
+                // A held button means a drag, which reports no leave; modifier and lock bits, such
+                // as NumLock's, don't count.
+                if ((ev.state & X11.AllButtonsMask) == 0) onMouseLeave?.Invoke();
                 break;
             case X11.Expose:
                 present();

@@ -32,14 +32,16 @@ public static class SingleInstance {
             return false;
         } catch (SocketException) {
         }
+        Socket? opened = null;
         try {
             // A socket file left by a copy that has ended would make Bind fail.
             if (File.Exists(path)) File.Delete(path);
-            var sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+            var sock = opened = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
             sock.Bind(new UnixDomainSocketEndPoint(path));
             sock.Listen(4);
             listener = sock;
         } catch (Exception e) {
+            opened?.Dispose();
             Log.error("single instance", e);
         }
         return true;

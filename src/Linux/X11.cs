@@ -11,6 +11,8 @@ internal static class X11
     public const int ButtonPress = 4, ButtonRelease = 5, MotionNotify = 6, LeaveNotify = 8, Expose = 12;
     public const long ButtonPressMask = 1L << 2, ButtonReleaseMask = 1L << 3, LeaveWindowMask = 1L << 5,
         PointerMotionMask = 1L << 6, ExposureMask = 1L << 15;
+    /// Button1Mask to Button5Mask of an event's state; its other bits are modifiers and locks.
+    public const uint AllButtonsMask = 0x1F00;
     public const ulong CWBackPixel = 1 << 1, CWBorderPixel = 1 << 3, CWOverrideRedirect = 1 << 9,
         CWEventMask = 1 << 11, CWColormap = 1 << 13;
     public const int CopyFromParent = 0, InputOutput = 1, ZPixmap = 2, TrueColor = 4;

@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using DeskPet.Linux;
 using DeskPet.Shell;
+using SkiaSharp;
 
 namespace DeskPet.Tests;
 
@@ -35,6 +38,30 @@ public class PetControllerTests
         Assert.True(c.ring.isOpen);
         c.toggleMenu();
         Assert.False(c.ring.isOpen);
+    }
+
+    [AvaloniaFact]
+    public void leavingAWindowWithNumLockOnIsReported()
+    {
+        // The ring and the popup menu drop their hover on a leave.
+        using var w = new LayeredWindow(100, 100);
+        var left = false;
+        w.onMouseLeave = () => left = true;
+        w.setClickThrough(false);
+        w.draw(c => c.Clear(SKColors.White));
+        w.moveTo(300, 300);
+        w.show();
+        static void xdotool(params string[] args) => Process.Start("xdotool", args).WaitForExit();
+        xdotool("key", "Num_Lock");
+        try
+        {
+            xdotool("mousemove", "350", "350");
+            wait(0.2);
+            xdotool("mousemove", "600", "600");
+            wait(0.3);
+            Assert.True(left);
+        }
+        finally { xdotool("key", "Num_Lock"); }
     }
 
     [AvaloniaFact]
