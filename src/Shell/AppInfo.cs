@@ -42,9 +42,7 @@ public static class AppInfo
         // Examples: "1.10" is newer than "1.9", "2.0-beta" reads as 2.0, and "1.2" equals "1.2.0",
         // which returns false.
         int[] parse(string s) => s.Split('.').Select(p =>
-        {
-            return int.TryParse(new string(p.TakeWhile(char.IsDigit).ToArray()), out var n) ? n : 0;
-        }).ToArray();
+            int.TryParse(new string(p.TakeWhile(char.IsDigit).ToArray()), out var n) ? n : 0).ToArray();
         var x = parse(a); var y = parse(than);
         for (var i = 0; i < Math.Max(x.Length, y.Length); i++)
         {

@@ -10,21 +10,21 @@ namespace DeskPet.Shell
     {
         private readonly LayeredWindow win = new(300, 300);
         private readonly ActionRingLayout ring = new();
-        private readonly DeskPet.Linux.Coords coords;
-        private System.Nullable<int> hovered;
-        private System.Nullable<int> pressed;
+        private readonly Coords coords;
+        private int? hovered;
+        private int? pressed;
         private bool dirty;
         private bool buttonWasDown;
         private CGPoint center;
 
         /// <summary>Called when a click outside the ring dismisses it.</summary>
-        public System.Action onDismiss;
+        public Action onDismiss;
         /// <summary>Whether the point is over the pet — a click there is the pet's to handle, so an outside click shouldn't dismiss.</summary>
         public Func<bool> isOverPet;
 
         public bool isOpen { get => ring.isOpen; }
 
-        public RingWindow(DeskPet.Linux.Coords coords)
+        public RingWindow(Coords coords)
         {
             this.coords = coords;
             win.onMouseMove = (px, py) => setHovered(indexAt(px, py));
@@ -43,7 +43,7 @@ namespace DeskPet.Shell
             };
         }
 
-        private global::System.Nullable<int> indexAt(int px, int py)
+        private int? indexAt(int px, int py)
         {
             if (!ring.isOpen) return null;
             // Converts screen pixels to window-local points. For example, at scale 2, px 500 with
@@ -53,7 +53,7 @@ namespace DeskPet.Shell
             return ring.model.index(point, new CGPoint(ring.side / 2d, ring.side / 2d));
         }
 
-        private void setHovered(global::System.Nullable<int> i)
+        private void setHovered(int? i)
         {
             // Leaving the hover unchanged, including null to null, skips a redraw.
             if (i == hovered) return;
@@ -96,8 +96,8 @@ namespace DeskPet.Shell
             var f = ring.frame(center);
             // The window is positioned by the frame's min-x, max-y corner, converted to device
             // pixels.
-            var (x, bottom) = coords.toPixels(new CGPoint(f.minX, f.maxY));
-            win.moveTo(x, bottom);
+            var (x, top) = coords.toPixels(new CGPoint(f.minX, f.maxY));
+            win.moveTo(x, top);
         }
 
         /// <summary>Plays the close spin; the window hides when it's lived out.</summary>

@@ -61,7 +61,7 @@ namespace DeskPet.Shell
                     bars.Add(bar);
                     fills.Add(fill);
                 }
-                var accent = (Color)Ui.accent;
+                var accent = Ui.accent;
                 // Set on the Clips type before painting, with components scaled from 0..255 to
                 // 0..1, e.g. 255 becomes 1.0.
                 Clips.accentColor = new(accent.R / 255.0, accent.G / 255.0, accent.B / 255.0, 1);
