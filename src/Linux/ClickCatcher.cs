@@ -47,13 +47,13 @@ internal sealed class ClickCatcher {
         if (window != 0) return;
         var dpy = XDisplay.dpy;
         var a = new X11.XSetWindowAttributes { override_redirect = 1, event_mask = X11.ButtonPressMask };
-        // A 32-bit window with a zero background is transparent. Class 1 is InputOutput; class 2
-        // below is InputOnly, which needs no colormap or background.
+        // A 32-bit window with a zero background is transparent. Class 2 below is InputOnly, which
+        // needs no colormap or background.
         if (Session.isWayland && XDisplay.hasArgb) {
             a.colormap = XDisplay.argbColormap;
             a.background_pixel = 0;
             a.border_pixel = 0;
-            window = X11.XCreateWindow(dpy, XDisplay.root, 0, 0, 1, 1, 0, 32, 1,
+            window = X11.XCreateWindow(dpy, XDisplay.root, 0, 0, 1, 1, 0, 32, X11.InputOutput,
                                        XDisplay.argb.visual, X11.CWOverrideRedirect | X11.CWColormap |
                                                              X11.CWBackPixel | X11.CWBorderPixel |
                                                              X11.CWEventMask, ref a);

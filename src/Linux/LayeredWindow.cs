@@ -89,7 +89,7 @@ public sealed class LayeredWindow : IDisposable
             depth = X11.XDefaultDepth(dpy, XDisplay.screen);
         }
         handle = X11.XCreateWindow(dpy, XDisplay.root, 0, 0, (uint)width, (uint)height, 0, depth,
-            (uint)X11.InputOutput, v, attrmask, ref attrs);
+            X11.InputOutput, v, attrmask, ref attrs);
         if (handle == 0) throw new InvalidOperationException("XCreateWindow failed");
         visualUsed = v;
         depthUsed = depth;
@@ -218,9 +218,9 @@ public sealed class LayeredWindow : IDisposable
     public void bringToTop()
     {
         X11.XRaiseWindow(dpy, handle);
-        var aa = alwaysAbove;
+        var above = alwaysAbove;
         // Raised second so it ends up above this window.
-        if (aa != null && aa != this && aa.isVisible) X11.XRaiseWindow(dpy, aa.handle);
+        if (above != null && above != this && above.isVisible) X11.XRaiseWindow(dpy, above.handle);
         X11.XFlush(dpy);
     }
 

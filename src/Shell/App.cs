@@ -38,10 +38,10 @@ public sealed partial class App : Application
         OS.migrateLegacyLaunchAtLogin();
         // Launch at login is switched on only once, on first run. The pref records that this was
         // done, so a user who later turns it off is not overridden.
-        if (!Prefs.has("deskpet.loginItemConfigured"))
+        if (!Prefs.has(OS.loginConfiguredKey))
         {
             OS.launchAtLogin = true;
-            Prefs.setBool("deskpet.loginItemConfigured", true);
+            Prefs.setBool(OS.loginConfiguredKey, true);
         }
         else if (OS.launchAtLogin)
         {

@@ -11,7 +11,7 @@ public static class Ask
     public static Task<bool> confirm(Window? owner, string title, string text, string yes)
     {
         var tcs = new TaskCompletionSource<bool>();
-        var w = new Window { Title = "Deskfloof", Width = 400, SizeToContent = SizeToContent.Height, CanResize = false,
+        var w = new Window { Title = AppInfo.name, Width = 400, SizeToContent = SizeToContent.Height, CanResize = false,
             WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen };
         var cancel = new Button { Content = "Cancel", HorizontalAlignment = HAlign.Stretch, HorizontalContentAlignment = HAlign.Center, IsCancel = true };
         var confirm = Ui.accentButton(yes, () => { tcs.TrySetResult(true); w.Close(); });
