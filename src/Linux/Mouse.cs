@@ -8,10 +8,10 @@ public static class Mouse {
     /// </summary>
     private const uint button1Mask = 1 << 8, button3Mask = 1 << 10;
 
-    private static (int x, int y, uint mask, bool same) last;
+    private static (int x, int y, uint mask, bool overWindow) last;
     private static double lastAt = -1;
 
-    private static (int x, int y, uint mask, bool same) query() {
+    private static (int x, int y, uint mask, bool overWindow) query() {
         var now = Clock.now();
         // X is asked at most once every 4 ms, and calls in between get the last answer. Before the
         // first read, the answer is (0, 0) with no buttons down.
@@ -26,8 +26,8 @@ public static class Mouse {
     /// compositor's answer stands in for it when there is one.</summary>
     public static (int x, int y) position() {
         var p = query();
-        // same is false when the pointer is not over the X root.
-        if (Session.isWayland && !p.same && KWinBridge.cursorPixels() is { } c) return c;
+        // overWindow is false when the pointer is over no X window.
+        if (Session.isWayland && !p.overWindow && KWinBridge.cursorPixels() is { } c) return c;
         return (p.x, p.y);
     }
 

@@ -34,5 +34,5 @@ internal static class Program {
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<DeskPet.Shell.App>().UsePlatformDetect().LogToTrace();
+        AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
 }

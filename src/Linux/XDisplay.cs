@@ -211,7 +211,7 @@ internal static class XDisplay
         {
             // Under Wayland a compositor is assumed and no X query is made.
             if (Session.isWayland) return true;
-            double now = DeskPet.Shell.Clock.now();
+            double now = Clock.now();
             if (now - compositorCheckedAt > 3)
             {
                 compositorCheckedAt = now;
@@ -229,7 +229,7 @@ internal static class XDisplay
     // XRRGetMonitors is a round trip; the layout is cached for a second.
     public static List<Monitor> monitors()
     {
-        double now = DeskPet.Shell.Clock.now();
+        double now = Clock.now();
         // Within a second every caller gets the same List instance.
         if (monitorsCache != null && now - monitorsAt < 1)
             return monitorsCache;
@@ -282,10 +282,10 @@ internal static class XDisplay
         return 0;
     }
 
-    public static (int x, int y, uint mask, bool onScreen) pointer()
+    public static (int x, int y, uint mask, bool overWindow) pointer()
     {
         // XQueryPointer returns false when the pointer is on another screen; that is reported as
-        // off screen.
+        // over no window.
         if (!X11.XQueryPointer(dpy, root, out _, out nint child, out int rx, out int ry, out _, out _, out uint mask))
             return (0, 0, 0, false);
         return (rx, ry, mask, child != 0); // child != 0: the pointer is over a window

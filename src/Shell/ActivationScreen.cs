@@ -15,17 +15,17 @@ public sealed class ActivationScreen : Border
         Background = Ui.accentBrush(0.05);
 
         // Two live sprites, side by side.
-        static SkiaView cat(PetProfile p) => new()
+        static SkiaView sprite(PetProfile p) => new()
         {
             Width = 120,
             Height = 104,
             painter = (c, s) => PetPainters.still(c, s, p, 1.15)
         };
-        var a = new PetProfile();
-        var b = new PetProfile { }; b.switchSpecies(Species.Dog);
+        var cat = new PetProfile();
+        var dog = new PetProfile(); dog.switchSpecies(Species.Dog);
         var pair = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HAlign.Center, Spacing = 2 };
-        pair.Children.Add(cat(a));
-        pair.Children.Add(cat(b));
+        pair.Children.Add(sprite(cat));
+        pair.Children.Add(sprite(dog));
 
         var license = Licensing.shared;
         var heading = Ui.text("Welcome to Deskfloof", 28, FontWeight.Bold);

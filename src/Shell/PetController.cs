@@ -196,29 +196,29 @@ public sealed partial class PetController : IDisposable
 
         var cursor = coords.cursor();
         // Same click-through criterion as hitRect; dragging forces opaque.
-        var overCat = (brain.isHeld || draggingPet) ? true : brain.hitRect().contains(cursor);
+        var overCat = brain.isHeld || draggingPet || brain.hitRect().contains(cursor);
         panel.setClickThrough(!overCat);
         // Keep the hit area consistent with the click-through state so the two paths agree.
         panel.setHitArea(brain.isHeld || draggingPet ? null : localRect(panel, brain.hitRect()));
         // The toy is only grabbable within its own radius around its center.
-        bool toyOrCatering(double radius)
+        bool toyTakesClicks(double radius)
         {
             if (draggingToy || brain.toyIsGrabbed) return true;
-            if (brain.toyGrabbable && brain.toyCenter is var c && c.HasValue && c.Value.dist(cursor) < radius) return true;
+            if (brain.toyGrabbable && brain.toyCenter is { } c && c.dist(cursor) < radius) return true;
             return false;
         }
         var toyRadius = Math.Max(18, 15.6 * brain.scale);
-        var catCatering = toyOrCatering(toyRadius);
-        toyPanel.setClickThrough(!catCatering);
-        toyPanel.setHitArea((draggingToy || brain.toyIsGrabbed)
-            ? ((PixelRect?)null)
-            : ((brain.toyGrabbable && brain.toyCenter is CGPoint pt)
-                ? localRect(toyPanel, new CGRect(pt.x - toyRadius, pt.y - toyRadius, 2 * toyRadius, 2 * toyRadius)) : PixelRect.empty));
+        var toyClickable = toyTakesClicks(toyRadius);
+        toyPanel.setClickThrough(!toyClickable);
+        toyPanel.setHitArea(draggingToy || brain.toyIsGrabbed
+            ? null
+            : brain.toyGrabbable && brain.toyCenter is CGPoint pt
+                ? localRect(toyPanel, new CGRect(pt.x - toyRadius, pt.y - toyRadius, 2 * toyRadius, 2 * toyRadius)) : PixelRect.empty);
 
         frameCount++;
-        var crouched = canRest(now, cursor);
-        if (crouched || !brain.isCalm || frameCount % 3 == 0) redrawPet();
-        timer.setFps(crouched ? calmFps : fastFps);
+        var resting = canRest(now, cursor);
+        if (resting || !brain.isCalm || frameCount % 3 == 0) redrawPet();
+        timer.setFps(resting ? calmFps : fastFps);
         if (now - lastRaise > 2)
         {
             lastRaise = now;
@@ -236,10 +236,10 @@ public sealed partial class PetController : IDisposable
         var v = brain.visualPos;
         var o = new CGPoint(v.x - DeskPet.PetController.anchor.x, v.y - DeskPet.PetController.anchor.y + DeskPet.PetController.viewSize.height);
         var (dx, dy) = coords.toPixelsExact(o);
-        int packX = (int)Math.Floor(dx), packY = (int)Math.Floor(dy);
+        int panelX = (int)Math.Floor(dx), panelY = (int)Math.Floor(dy);
         // The residue back in points: the cached surface is a `scale`-times-larger pixel bitmap.
-        subpixel = new CGPoint((dx - packX) / coords.scale, -(dy - packY) / coords.scale);
-        panel.moveTo(packX, packY);
+        subpixel = new CGPoint((dx - panelX) / coords.scale, -(dy - panelY) / coords.scale);
+        panel.moveTo(panelX, panelY);
     }
 
     /// The world toy gets its own override-redirect panel, so it isn't clipped to the pet's window.
@@ -256,7 +256,7 @@ public sealed partial class PetController : IDisposable
             c.Scale((float)coords.scale);
             var ctx = new CGContext(c);
             ctx.yUp(toySize.height);
-            CatRenderer.drawToy(ctx, new CGRect(0, 0, toySize.width, toySize.height), new CGPoint(p.x, p.y), scale);
+            CatRenderer.drawToy(ctx, new CGRect(0, 0, toySize.width, toySize.height), p, scale);
         });
         if (!toyPanel.isVisible) { toyPanel.show(); toyPanel.bringToTop(); }
     }
@@ -305,11 +305,11 @@ public sealed partial class PetController : IDisposable
             if (snap.mark is { } gag)
             {
                 var side = snap.cat.facingRight ? 1.0 : -1;
-                var pe = snap.scale;
+                var scale = snap.scale;
                 var pos = gag == GagMark.exclaim
-                    ? new CGPoint(head.x + side * 2 * pe, head.y + 20 * pe)
-                    : new CGPoint(head.x - side * 14 * pe, head.y + 6 * pe);
-                CatRenderer.drawMark(ctx, gag, pos, pe, snap.time % 1000);
+                    ? new CGPoint(head.x + side * 2 * scale, head.y + 20 * scale)
+                    : new CGPoint(head.x - side * 14 * scale, head.y + 6 * scale);
+                CatRenderer.drawMark(ctx, gag, pos, scale, snap.time % 1000);
             }
             // The heart bursts use each heart's own scale.
             foreach (var h in snap.hearts) CatRenderer.drawHeart(ctx, new CGPoint(o.x + h.dx, o.y + h.dy), h.scale, h.alpha);
@@ -429,11 +429,11 @@ public sealed partial class PetController : IDisposable
     {
         var entries = new List<MenuEntry>
         {
-            new("Deskfloof", null), new((string?)null, null),
+            new(AppInfo.name, null), new(null, null),
         };
         if (isHidden) entries.Add(new(store.profile.species == Species.Dog ? "Show Dog" : "Show Cat", () => setHidden(false)));
         entries.Add(new("Pet Settings…", () => onOpenSettings?.Invoke()));
-        entries.Add(new((string?)null, null));
+        entries.Add(new(null, null));
         entries.Add(new("Quit", () => onQuit?.Invoke()));
         return entries;
     }
